@@ -145,9 +145,9 @@ namespace EocUpdateApp
                         if (selectDev.Contains("74"))
                         {
                             devtype = true;
-                            dirupdate = "eocupdate74\\eocupdate";
-                            dirdown = "eocupdate74\\eocdown";
-                            dircheck = "eocupdate74\\eoccheck";
+                            dirupdate = Path.Combine("eocupdate74", "eocupdate");
+                            dirdown = Path.Combine("eocupdate74", "eocdown");
+                            dircheck = Path.Combine("eocupdate74", "eoccheck");
                             RunUpdateNew7400();//升级7400代理
                         }
                         else
@@ -194,14 +194,14 @@ namespace EocUpdateApp
         private String MD5Check(string dpaths)
         {
 
-            string path = dpaths.Substring(dpaths.IndexOf("\\") + 2);
-            string path1 = path.Substring(path.IndexOf("\\"));
+            string path = dpaths.Substring(dpaths.IndexOf(Path.DirectorySeparatorChar) + 2);
+            string path1 = path.Substring(path.IndexOf(Path.DirectorySeparatorChar));
             // In the device-74 layout there is a single package file, so the reference is the
             // first file found in dircheck whatever its name; path1 keeps only its leading
-            // backslash plus that name.
+            // separator plus that name.
             if (devtype)
             {
-                path1 = path1.Substring(path1.LastIndexOf("\\"));
+                path1 = path1.Substring(path1.LastIndexOf(Path.DirectorySeparatorChar));
                 System.IO.DirectoryInfo dir = new DirectoryInfo(dircheck);
 
                 foreach (System.IO.FileInfo f in dir.EnumerateFiles())
@@ -317,10 +317,10 @@ namespace EocUpdateApp
                     }
                     if (files[i].Dir)
                     {
-                        string s = dpath + "\\" + files[i].Name.ToString();
+                        string s = dpath + Path.DirectorySeparatorChar + files[i].Name.ToString();
                         // A subfolder is followed only when dircheck has the same relative folder;
-                        // the remote "/" separators are mapped to "\" for the local test.
-                        if (Directory.Exists(dircheck + files[i].Path.Replace("/", "\\")))
+                        // the remote "/" separators are mapped to the local one for the test.
+                        if (Directory.Exists(dircheck + files[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                         {
                             System.IO.Directory.CreateDirectory(@s);
                             DownWEB(files[i], @s);
@@ -328,10 +328,10 @@ namespace EocUpdateApp
                     }
                     else
                     {
-                        if (File.Exists(dircheck + "\\" + files[i].Path.Replace("/", "\\")))
+                        if (File.Exists(dircheck + Path.DirectorySeparatorChar + files[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                         {
-                            ftp.Get(@dpath + "\\" + files[i].Name, files[i].Path);
-                            String msg = MD5Check(dpath + "\\" + files[i].Name);
+                            ftp.Get(@dpath + Path.DirectorySeparatorChar + files[i].Name, files[i].Path);
+                            String msg = MD5Check(dpath + Path.DirectorySeparatorChar + files[i].Name);
                             if (msg == "error")
                             {
                                 OutProgressShow(0, UpdataState.XYNO, files[i].Path);
@@ -600,7 +600,7 @@ namespace EocUpdateApp
                     OutProgressShow(0, UpdataState.UploadSuccess, "");
                     // The download folder is per device IP and is recreated empty, so an earlier
                     // run's files cannot pass the hash check.
-                    string dinfo = dirdown + "\\" + ftpip.ToString();
+                    string dinfo = dirdown + Path.DirectorySeparatorChar + ftpip.ToString();
                     if (Directory.Exists(@dinfo))
                     {
                         Directory.Delete(@dinfo, true);
@@ -627,8 +627,8 @@ namespace EocUpdateApp
                                             {
                                                 if (dirs1[j].Name == "eoc_update.tar.gz")
                                                 {
-                                                    ftp.Get(@dinfo + "\\" + dirs1[j].Name, dirs1[j].Path);
-                                                    String msg = MD5Check(dinfo + "\\" + dirs1[j].Name);
+                                                    ftp.Get(@dinfo + Path.DirectorySeparatorChar + dirs1[j].Name, dirs1[j].Path);
+                                                    String msg = MD5Check(dinfo + Path.DirectorySeparatorChar + dirs1[j].Name);
                                                     if (msg == "error")
                                                     {
                                                         OutProgressShow(0, UpdataState.XYNO, dirs1[j].Path);
@@ -647,10 +647,10 @@ namespace EocUpdateApp
 
 
 
-                                String s = dinfo + "\\" + dirs[i].Name.ToString();
+                                String s = dinfo + Path.DirectorySeparatorChar + dirs[i].Name.ToString();
                                 // The root folder is also walked through DownWEB after the update
                                 // folder; this only copies entries mirrored under dircheck.
-                                if (IsInsideFolder(dinfo, dirs[i].Name) && Directory.Exists(dircheck + dirs[i].Path.Replace("/", "\\")))
+                                if (IsInsideFolder(dinfo, dirs[i].Name) && Directory.Exists(dircheck + dirs[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                                 {
                                     System.IO.Directory.CreateDirectory(@s);
                                     DownWEB(dirs[i], @s);
@@ -660,10 +660,10 @@ namespace EocUpdateApp
                             }
                             else
                             {
-                                if (IsInsideFolder(dinfo, dirs[i].Name) && File.Exists(dircheck + "\\" + dirs[i].Path.Replace("/", "\\")))
+                                if (IsInsideFolder(dinfo, dirs[i].Name) && File.Exists(dircheck + Path.DirectorySeparatorChar + dirs[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                                 {
-                                    ftp.Get(@dinfo + "\\" + dirs[i].Name, dirs[i].Path);
-                                    String msg = MD5Check(dinfo + "\\" + dirs[i].Name);
+                                    ftp.Get(@dinfo + Path.DirectorySeparatorChar + dirs[i].Name, dirs[i].Path);
+                                    String msg = MD5Check(dinfo + Path.DirectorySeparatorChar + dirs[i].Name);
                                     if (msg == "error")
                                     {
                                         OutProgressShow(0, UpdataState.XYNO, dirs[i].Path);
@@ -803,7 +803,7 @@ namespace EocUpdateApp
                 if (isxiaoyan)
                 {
                     OutProgressShow(0, UpdataState.UploadSuccess, "");//校验前发送目录开始下载
-                    string dinfo = dirdown + "\\" + ftpip.ToString();
+                    string dinfo = dirdown + Path.DirectorySeparatorChar + ftpip.ToString();
                     if (Directory.Exists(@dinfo))
                     {
                         Directory.Delete(@dinfo, true);
@@ -817,8 +817,8 @@ namespace EocUpdateApp
                         {
                             if (dirs[i].Dir)
                             {
-                                string s = dinfo + "\\" + dirs[i].Name.ToString();
-                                if (IsInsideFolder(dinfo, dirs[i].Name) && Directory.Exists(dircheck + dirs[i].Path.Replace("/", "\\")))
+                                string s = dinfo + Path.DirectorySeparatorChar + dirs[i].Name.ToString();
+                                if (IsInsideFolder(dinfo, dirs[i].Name) && Directory.Exists(dircheck + dirs[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                                 {
                                     System.IO.Directory.CreateDirectory(@s);
                                     DownWEB(dirs[i], @s);
@@ -826,10 +826,10 @@ namespace EocUpdateApp
                             }
                             else
                             {
-                                if (IsInsideFolder(dinfo, dirs[i].Name) && File.Exists(dircheck + "\\" + dirs[i].Path.Replace("/", "\\")))
+                                if (IsInsideFolder(dinfo, dirs[i].Name) && File.Exists(dircheck + Path.DirectorySeparatorChar + dirs[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                                 {
-                                    ftp.Get(@dinfo + "\\" + dirs[i].Name, dirs[i].Path);
-                                    String msg = MD5Check(dinfo + "\\" + dirs[i].Name);
+                                    ftp.Get(@dinfo + Path.DirectorySeparatorChar + dirs[i].Name, dirs[i].Path);
+                                    String msg = MD5Check(dinfo + Path.DirectorySeparatorChar + dirs[i].Name);
                                     if (msg == "error")
                                     {
                                         OutProgressShow(0, UpdataState.XYNO, dirs[i].Path);
@@ -1376,19 +1376,20 @@ namespace EocUpdateApp
             // Substring then throws.
             string dirupdate2 = @dir.FullName.Substring(@dir.FullName.IndexOf(dirupdate));
             bool f = true;
-            // A backslash means this is a subfolder of dirupdate. The root folder itself keeps
+            // A directory separator means this is a subfolder of dirupdate. The root folder itself keeps
             // dirupdate2 equal to dirupdate, and its files go to ".".
-            if (dirupdate2.IndexOf(@"\") > 0)
+            if (dirupdate2.IndexOf(Path.DirectorySeparatorChar) > 0)
             {
                 dirupdate2 = "./" + dirupdate2.ToString().Substring(dirupdate.Length + 1).Replace("\\", "/");
-                // An empty listing is read as a folder that is missing or empty. RmDir may throw
-                // when the folder is absent, and finally still creates it.
+                // An empty listing is read as a folder that is missing or empty. RmDir is refused
+                // when the folder is absent; that is caught, and finally still creates it.
                 if (ftp.DirDetails(dirupdate2).Length == 0)
                 {
                     try
                     {
                         ftp.RmDir(dirupdate2);
                     }
+                    catch (Exception) { }
                     finally
                     {
                         ftp.MkDir(dirupdate2);
@@ -1453,10 +1454,10 @@ namespace EocUpdateApp
         private Boolean OpenFtp()
         {
             // A new client is created for each login, so a session left by detection does not
-            // carry over. Active mode is always used; ftpmode is not read.
+            // carry over. ftpmode chooses active or passive mode.
             this.ftp = new FTPClient(ftpip.ToString());
             this.ftp.Login(ftpuser, ftppass);
-            this.ftp.ConnectMode = FTPConnectMode.ACTIVE;
+            this.ftp.ConnectMode = ftpmode ? FTPConnectMode.ACTIVE : FTPConnectMode.PASV;
 
             //传输模式的设置
             this.ftp.TransferType = FTPTransferType.BINARY;
@@ -1481,7 +1482,7 @@ namespace EocUpdateApp
         {
             try
             {
-                string basePath = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + "\\";
+                string basePath = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string fullPath = Path.GetFullPath(Path.Combine(baseDir, name));
                 return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
             }

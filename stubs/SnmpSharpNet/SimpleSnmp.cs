@@ -42,7 +42,7 @@ namespace SnmpSharpNet
         public override string ToString() { return value.ToString(); }
     }
 
-    public class OctetString : AsnType
+    internal class OctetString : AsnType
     {
         private readonly byte[] value;
 
@@ -53,7 +53,7 @@ namespace SnmpSharpNet
         public override string ToString() { return Encoding.UTF8.GetString(value); }
     }
 
-    public class Null : AsnType
+    internal class Null : AsnType
     {
         internal override byte[] Encode() { return Ber.Tlv(Ber.NullTag); }
 
@@ -119,9 +119,9 @@ namespace SnmpSharpNet
     {
         public Pdu() : this(PduType.Get) { }
 
-        public Pdu(PduType type) { Type = type; VbList = new VbCollection(); }
+        /// <summary>The request type is the one of the SimpleSnmp method the PDU is handed to.</summary>
+        public Pdu(PduType type) { VbList = new VbCollection(); }
 
-        public PduType Type { get; private set; }
         public VbCollection VbList { get; private set; }
     }
 

@@ -469,7 +469,11 @@ namespace EocUpdateApp
             
             snmpdata = c_SnmpReset.Get(SnmpVersion.Ver2, snmpoids);
 
-            // Assumes the Get returned at least one value; a null or empty reply throws here.
+            // No reply within the timeout, null or empty, counts as a differing version.
+            if (null == snmpdata || snmpdata.Count == 0)
+            {
+                return true;
+            }
             AsnType[] snmpresdatas = new AsnType[snmpdata.Values.Count];
             snmpdata.Values.CopyTo(snmpresdatas, 0);
             // Trim and removing CRLF let the device string compare equal to the configured text.
@@ -702,6 +706,13 @@ namespace EocUpdateApp
             }
 
             
+            // A failed upload or hash check has cleared isreboot: the update tool is not started
+            // on a missing or corrupt package.
+            if (!isreboot)
+            {
+                CloseFtp();
+                return;
+            }
 
 
             //首先先检查DUT是否有web_eoc_update_tools.cgi
@@ -870,7 +881,7 @@ namespace EocUpdateApp
             }
             else
             {
-                OutProgressShow(0, UpdataState.Success, "");
+                OutProgressShow(0, UpdataState.Failure, "");
             }
 
             //关闭FTP

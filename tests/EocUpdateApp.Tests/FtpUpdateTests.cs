@@ -193,10 +193,21 @@ namespace EocUpdateApp.Tests
 
             Assert.False(File.Exists(device.PathOf("update/eoc_update.tar.gz")));
             Assert.False(Has(UpdataState.Upload));
+
+            // A device that does not answer the version query is not skipped.
+            states.Clear();
+            Device silent = StartDevice("74", "V7.4");
+            File.Delete(silent.PathOf("etc/version"));
+            FtpUpdate silentUpdate = Tool(silent, false);
+            silentUpdate.version = "V7.4";
+
+            silentUpdate.RunUpdate();
+
+            Assert.True(Has(UpdataState.Txt, "该设备无权限升级"));
         }
 
         [Fact]
-        public void VerificationMismatchStopsTheRestart()
+        public void FailedUploadOrVerificationStopsTheUpdate()
         {
             Device device64 = StartDevice("64", "V6.4");
             Write("eocupdate/fw.fhn.BIN", "new image");
@@ -222,6 +233,17 @@ namespace EocUpdateApp.Tests
             Assert.True(Has(UpdataState.XYNO, "/update/eoc_update.tar.gz"));
             Assert.False(device74.Saw("reboot snmp", 500));
             Assert.False(device74.Saw("reboot web_eoc_restart_sys_set.cgi", 0));
+            Assert.Equal("V7.4\n", File.ReadAllText(device74.PathOf("etc/version")));
+
+            // A 64-family upload that fails twice (the device has no bin/) ends in Failure.
+            states.Clear();
+            Device noBin = StartDevice("64", "V6.4");
+            Write("eocupdate/removeHeader", "rh");
+
+            Tool(noBin, false, "64").RunUpdate();
+
+            Assert.True(Has(UpdataState.Failure));
+            Assert.False(Has(UpdataState.Success));
         }
 
         [Fact]

@@ -517,6 +517,8 @@ namespace EocUpdateApp
                 }
                 else
                 {
+                    // A refused login's session is quit before the next login or the return.
+                    CloseFtp();
                     ftppass = "<FTP_PASSWORD_64>";
                     if (OpenFtp())
                     {
@@ -525,6 +527,7 @@ namespace EocUpdateApp
                     }
                     else
                     {
+                        CloseFtp();
                         return "";
                     }
                 }
@@ -844,9 +847,10 @@ namespace EocUpdateApp
                                     if (msg == "error")
                                     {
                                         OutProgressShow(0, UpdataState.XYNO, dirs[i].Path);
-                                        // On a mismatch the uploaded images are deleted and the
-                                        // method returns without closing FTP or restarting.
+                                        // On a mismatch the uploaded images are deleted, FTP is
+                                        // closed and the method returns without restarting.
                                         DeleUploadFile();
+                                        CloseFtp();
                                         return;
                                     }
                                     else
@@ -1000,7 +1004,7 @@ namespace EocUpdateApp
                     length += Encoding.ASCII.GetBytes(jkcstr).Length;
                     httpHead.Replace("{dl}", (length).ToString());
 
-                    Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sendsocket.SendTimeout = nTimeOut * 1000;
                     sendsocket.ReceiveTimeout = nTimeOut * 1000;
                     try
@@ -1121,7 +1125,7 @@ namespace EocUpdateApp
                     length += Encoding.ASCII.GetBytes(jkcstr).Length;
                     httpHead.Replace("{dl}", (length).ToString());
 
-                    Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sendsocket.SendTimeout = nTimeOut * 1000;
                     sendsocket.ReceiveTimeout = nTimeOut * 1000;
                     try
@@ -1231,7 +1235,7 @@ namespace EocUpdateApp
                     length += Encoding.ASCII.GetBytes(jkcstr).Length;
                     httpHead.Replace("{dl}", (length).ToString());
 
-                    Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sendsocket.SendTimeout = nTimeOut * 1000;
                     sendsocket.ReceiveTimeout = nTimeOut * 1000;
                     try
@@ -1360,7 +1364,7 @@ namespace EocUpdateApp
                 httpHead.Append("\r\n");
 
                 IPEndPoint ServerIPEndpoint = new IPEndPoint(ftpip, 80);
-                Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 sendsocket.Connect(ServerIPEndpoint);
                 sendsocket.Send(Encoding.ASCII.GetBytes(httpHead.ToString()));
                 sendsocket.Close();

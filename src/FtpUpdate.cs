@@ -1364,7 +1364,7 @@ namespace EocUpdateApp
                 httpHead.Append("\r\n");
 
                 IPEndPoint ServerIPEndpoint = new IPEndPoint(ftpip, 80);
-                using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 sendsocket.Connect(ServerIPEndpoint);
                 sendsocket.Send(Encoding.ASCII.GetBytes(httpHead.ToString()));
                 sendsocket.Close();

@@ -202,9 +202,9 @@ namespace EocUpdateApp
             if (devtype)
             {
                 path1 = path1.Substring(path1.LastIndexOf(Path.DirectorySeparatorChar));
-                System.IO.DirectoryInfo dir = new DirectoryInfo(dircheck);
+                DirectoryInfo dir = new DirectoryInfo(dircheck);
 
-                foreach (System.IO.FileInfo f in dir.EnumerateFiles())
+                foreach (FileInfo f in dir.EnumerateFiles())
                 {
                     path1 = path1.Substring(0, 1) + f.Name;
                     break;
@@ -268,7 +268,7 @@ namespace EocUpdateApp
             {
                 // FileShare.ReadWrite lets the hash read a file that another handle still has open
                 // for writing.
-                file = new System.IO.FileStream(pathName, FileMode.Open, FileAccess.Read,FileShare.ReadWrite);
+                file = new FileStream(pathName, FileMode.Open, FileAccess.Read,FileShare.ReadWrite);
 
                 arrbytHashValue = oMD5Hasher.ComputeHash(file); //计算指定Stream 对象的哈希值
                 file.Close();
@@ -281,7 +281,7 @@ namespace EocUpdateApp
 
                 sHashMd5 = strHashData;
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return "";
             }
@@ -317,12 +317,12 @@ namespace EocUpdateApp
                     }
                     if (files[i].Dir)
                     {
-                        string s = dpath + Path.DirectorySeparatorChar + files[i].Name.ToString();
+                        string s = dpath + Path.DirectorySeparatorChar + files[i].Name;
                         // A subfolder is followed only when dircheck has the same relative folder;
                         // the remote "/" separators are mapped to the local one for the test.
                         if (Directory.Exists(dircheck + files[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                         {
-                            System.IO.Directory.CreateDirectory(@s);
+                            Directory.CreateDirectory(@s);
                             DownWEB(files[i], @s);
                         }
                     }
@@ -654,12 +654,12 @@ namespace EocUpdateApp
 
 
 
-                                String s = dinfo + Path.DirectorySeparatorChar + dirs[i].Name.ToString();
+                                String s = dinfo + Path.DirectorySeparatorChar + dirs[i].Name;
                                 // The root folder is also walked through DownWEB after the update
                                 // folder; this only copies entries mirrored under dircheck.
                                 if (IsInsideFolder(dinfo, dirs[i].Name) && Directory.Exists(dircheck + dirs[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                                 {
-                                    System.IO.Directory.CreateDirectory(@s);
+                                    Directory.CreateDirectory(@s);
                                     DownWEB(dirs[i], @s);
                                 }
 
@@ -831,10 +831,10 @@ namespace EocUpdateApp
                         {
                             if (dirs[i].Dir)
                             {
-                                string s = dinfo + Path.DirectorySeparatorChar + dirs[i].Name.ToString();
+                                string s = dinfo + Path.DirectorySeparatorChar + dirs[i].Name;
                                 if (IsInsideFolder(dinfo, dirs[i].Name) && Directory.Exists(dircheck + dirs[i].Path.Replace('/', Path.DirectorySeparatorChar)))
                                 {
-                                    System.IO.Directory.CreateDirectory(@s);
+                                    Directory.CreateDirectory(@s);
                                     DownWEB(dirs[i], @s);
                                 }
                             }
@@ -1002,7 +1002,7 @@ namespace EocUpdateApp
 
                     int length = Encoding.ASCII.GetBytes(strbody.ToString()).Length;//字体不全不触发中文问题
                     length += Encoding.ASCII.GetBytes(jkcstr).Length;
-                    httpHead.Replace("{dl}", (length).ToString());
+                    httpHead.Replace("{dl}", length.ToString());
 
                     using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sendsocket.SendTimeout = nTimeOut * 1000;
@@ -1043,7 +1043,7 @@ namespace EocUpdateApp
                     // The empty-reply branch after it, with its close, delay and retry, is never
                     // reached.
                     string info1 = Encoding.GetEncoding(@"GB2312").GetString(bHTTP);
-                    if (info1.ToString() != "")
+                    if (info1 != "")
                     {
                         if (info1.IndexOf("404 Not Found") > 0)
                         {
@@ -1123,7 +1123,7 @@ namespace EocUpdateApp
 
                     int length = Encoding.ASCII.GetBytes(strbody.ToString()).Length;//字体不全不触发中文问题
                     length += Encoding.ASCII.GetBytes(jkcstr).Length;
-                    httpHead.Replace("{dl}", (length).ToString());
+                    httpHead.Replace("{dl}", length.ToString());
 
                     using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sendsocket.SendTimeout = nTimeOut * 1000;
@@ -1158,7 +1158,7 @@ namespace EocUpdateApp
                     }
                     while (recvNum != 0);
                     string info1 = Encoding.GetEncoding(@"GB2312").GetString(bHTTP);
-                    if (info1.ToString() != "")
+                    if (info1 != "")
                     {
                         if (!(info1.Length < 4))
                         {
@@ -1233,7 +1233,7 @@ namespace EocUpdateApp
 
                     int length = Encoding.ASCII.GetBytes(strbody.ToString()).Length;//字体不全不触发中文问题
                     length += Encoding.ASCII.GetBytes(jkcstr).Length;
-                    httpHead.Replace("{dl}", (length).ToString());
+                    httpHead.Replace("{dl}", length.ToString());
 
                     using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     sendsocket.SendTimeout = nTimeOut * 1000;
@@ -1268,7 +1268,7 @@ namespace EocUpdateApp
                     }
                     while (recvNum != 0);
                     string info1 = Encoding.GetEncoding(@"GB2312").GetString(bHTTP);
-                    if (info1.ToString() != "")
+                    if (info1 != "")
                     {
                         // Substring(0, 7) throws on a shorter reply, and the outer catch then
                         // returns false.
@@ -1395,7 +1395,7 @@ namespace EocUpdateApp
             // dirupdate2 equal to dirupdate, and its files go to ".".
             if (dirupdate2.IndexOf(Path.DirectorySeparatorChar) > 0)
             {
-                dirupdate2 = "./" + dirupdate2.ToString().Substring(dirupdate.Length + 1).Replace("\\", "/");
+                dirupdate2 = "./" + dirupdate2.Substring(dirupdate.Length + 1).Replace("\\", "/");
                 // An empty listing is read as a folder that is missing or empty. RmDir is refused
                 // when the folder is absent; that is caught, and finally still creates it.
                 if (ftp.DirDetails(dirupdate2).Length == 0)
@@ -1418,7 +1418,7 @@ namespace EocUpdateApp
                 // folder setup never runs.
                 if (f && dirupdate2.IndexOf(@"\") > 0)
                 {
-                    dirupdate2 = "./" + dirupdate2.ToString().Substring(dirupdate.Length + 1).Replace("\\", "/");
+                    dirupdate2 = "./" + dirupdate2.Substring(dirupdate.Length + 1).Replace("\\", "/");
 
                     if (ftp.Dir(dirupdate2).Length == 0)
                     {
@@ -1436,7 +1436,7 @@ namespace EocUpdateApp
                 string u = @f1.FullName.Substring(@f1.FullName.IndexOf(dirupdate));
                 // i counts uploaded files across the whole recursion and is sent as the progress
                 // value.
-                OutProgressShow(i = i + 1, UpdataState.Upload, "/" + u.ToString().Substring(dirupdate.Length + 1).Replace("\\\\", "/"));
+                OutProgressShow(i = i + 1, UpdataState.Upload, "/" + u.Substring(dirupdate.Length + 1).Replace("\\\\", "/"));
 
                 string p = (dirupdate2 == @"eocupdate" ? @"." : dirupdate2) + "/" + @f1.Name;
                 p = p.Replace("eocupdate\\", "/");
@@ -1449,7 +1449,7 @@ namespace EocUpdateApp
                 if (f1.Name == @"upgrade.sh") p = "./etc/upgrade.sh";
                 if (f1.Name.IndexOf(".fhn.BIN") > 0 || f1.Name.IndexOf(".fhn.bin") > 0) p = "./upgrade.bin";
 
-                SendFile(f1.FullName.ToString(), p);
+                SendFile(f1.FullName, p);
             }
             DirectoryInfo[] File = dir.GetDirectories();
 

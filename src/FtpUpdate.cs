@@ -72,7 +72,7 @@ namespace EocUpdateApp
         private string cureeDir = "";
 
         public StringBuilder sb = new StringBuilder();
-        private int i = 0;
+        private int uploadCount = 0;
 
         public FtpUpdate(String ip)
         {
@@ -395,12 +395,12 @@ namespace EocUpdateApp
         public Boolean GetDeviceSWVersion(ref String version)
         {
             //mib info && Oid
-            const String deviceResetMibOid1 = "1.3.6.1.4.1.17409.2.4.1.1.6.0";
+            const String deviceSWVersionMibOid = "1.3.6.1.4.1.17409.2.4.1.1.6.0";
 
             //获取mib版本
             SimpleSnmp c_SnmpGetSWVersion = new SimpleSnmp(ftpip.ToString(), 161, "public", 15000, 10);
             Pdu getSWVersionPdu = new Pdu(PduType.Get);
-            getSWVersionPdu.VbList.Add(deviceResetMibOid1);
+            getSWVersionPdu.VbList.Add(deviceSWVersionMibOid);
 
             Dictionary<Oid, AsnType> snmpdata = c_SnmpGetSWVersion.Get(SnmpVersion.Ver2, getSWVersionPdu);
 
@@ -461,13 +461,13 @@ namespace EocUpdateApp
         /// </summary>
         private bool IsVersion()
         {
-            const string deviceResetMibOid1 = "1.3.6.1.4.1.17409.2.4.1.1.6.0";
-            SimpleSnmp c_SnmpReset = new SimpleSnmp(ftpip.ToString(), 161, "public", 100, 2);
+            const string deviceSWVersionMibOid = "1.3.6.1.4.1.17409.2.4.1.1.6.0";
+            SimpleSnmp c_SnmpGetSWVersion = new SimpleSnmp(ftpip.ToString(), 161, "public", 100, 2);
 
             Dictionary<Oid, AsnType> snmpdata = new Dictionary<Oid, AsnType>();
-            string[] snmpoids = { deviceResetMibOid1 };
+            string[] snmpoids = { deviceSWVersionMibOid };
             
-            snmpdata = c_SnmpReset.Get(SnmpVersion.Ver2, snmpoids);
+            snmpdata = c_SnmpGetSWVersion.Get(SnmpVersion.Ver2, snmpoids);
 
             // No reply within the timeout, null or empty, counts as a differing version.
             if (null == snmpdata || snmpdata.Count == 0)
@@ -477,11 +477,11 @@ namespace EocUpdateApp
             AsnType[] snmpresdatas = new AsnType[snmpdata.Values.Count];
             snmpdata.Values.CopyTo(snmpresdatas, 0);
             // Trim and removing CRLF let the device string compare equal to the configured text.
-            string ssssw = snmpresdatas[0].ToString().Trim().Replace("\r\n", "");
+            string deviceVersion = snmpresdatas[0].ToString().Trim().Replace("\r\n", "");
 
             if (!version.Equals(""))
             {
-                if (!ssssw.Equals(version))
+                if (!deviceVersion.Equals(version))
                 {
                     OutProgressShow(0, UpdataState.Txt, "版本号一致无需升级!");
                     return true;
@@ -590,7 +590,7 @@ namespace EocUpdateApp
                     //删除update文件夹中的升级包
                     if (useDirs[i].Name == "update")
                     {
-                        DeleWEB1Hao(useDirs[i]);
+                        DeleUpdatePackage(useDirs[i]);
                     }
                 }
             }
@@ -998,10 +998,10 @@ namespace EocUpdateApp
                     strbody.Append("\r\n");
 
 
-                    String jkcstr = "\r\n-------------------------------7db1433011050c--\r\n";
+                    String endBoundary = "\r\n-------------------------------7db1433011050c--\r\n";
 
                     int length = Encoding.ASCII.GetBytes(strbody.ToString()).Length;//字体不全不触发中文问题
-                    length += Encoding.ASCII.GetBytes(jkcstr).Length;
+                    length += Encoding.ASCII.GetBytes(endBoundary).Length;
                     httpHead.Replace("{dl}", length.ToString());
 
                     using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1021,7 +1021,7 @@ namespace EocUpdateApp
                     memory.Write(bHTTP, 0, bHTTP.Length);
                     bHTTP = Encoding.ASCII.GetBytes(strbody.ToString());
                     memory.Write(bHTTP, 0, bHTTP.Length);
-                    bHTTP = Encoding.ASCII.GetBytes(jkcstr.ToString());
+                    bHTTP = Encoding.ASCII.GetBytes(endBoundary);
                     memory.Write(bHTTP, 0, bHTTP.Length);
 
                     sendsocket.Send(memory.ToArray());
@@ -1118,11 +1118,11 @@ namespace EocUpdateApp
                     strbody.Append("\r\n");
 
 
-                    String jkcstr = "\r\n-------------------------------7db1433011050c--\r\n";
+                    String endBoundary = "\r\n-------------------------------7db1433011050c--\r\n";
 
 
                     int length = Encoding.ASCII.GetBytes(strbody.ToString()).Length;//字体不全不触发中文问题
-                    length += Encoding.ASCII.GetBytes(jkcstr).Length;
+                    length += Encoding.ASCII.GetBytes(endBoundary).Length;
                     httpHead.Replace("{dl}", length.ToString());
 
                     using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1142,7 +1142,7 @@ namespace EocUpdateApp
                     memory.Write(bHTTP, 0, bHTTP.Length);
                     bHTTP = Encoding.ASCII.GetBytes(strbody.ToString());
                     memory.Write(bHTTP, 0, bHTTP.Length);
-                    bHTTP = Encoding.ASCII.GetBytes(jkcstr.ToString());
+                    bHTTP = Encoding.ASCII.GetBytes(endBoundary);
                     memory.Write(bHTTP, 0, bHTTP.Length);
 
                     sendsocket.Send(memory.ToArray());
@@ -1228,11 +1228,11 @@ namespace EocUpdateApp
                     strbody.Append("\r\n");
 
 
-                    String jkcstr = "\r\n-------------------------------7db1433011050c--\r\n";
+                    String endBoundary = "\r\n-------------------------------7db1433011050c--\r\n";
 
 
                     int length = Encoding.ASCII.GetBytes(strbody.ToString()).Length;//字体不全不触发中文问题
-                    length += Encoding.ASCII.GetBytes(jkcstr).Length;
+                    length += Encoding.ASCII.GetBytes(endBoundary).Length;
                     httpHead.Replace("{dl}", length.ToString());
 
                     using Socket sendsocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1252,7 +1252,7 @@ namespace EocUpdateApp
                     memory.Write(bHTTP, 0, bHTTP.Length);
                     bHTTP = Encoding.ASCII.GetBytes(strbody.ToString());
                     memory.Write(bHTTP, 0, bHTTP.Length);
-                    bHTTP = Encoding.ASCII.GetBytes(jkcstr.ToString());
+                    bHTTP = Encoding.ASCII.GetBytes(endBoundary);
                     memory.Write(bHTTP, 0, bHTTP.Length);
 
                     sendsocket.Send(memory.ToArray());
@@ -1293,7 +1293,7 @@ namespace EocUpdateApp
         /// 删除远端update文件夹中的eoc_update.tar.gz
         /// </summary>
         /// <param name="dir"></param>
-        private void DeleWEB1Hao(FTPFile dir)
+        private void DeleUpdatePackage(FTPFile dir)
         {
             FTPFile[] files = this.ftp.DirDetails(dir.Path);
             for (int i = 0; i < files.Length; i++)
@@ -1434,9 +1434,9 @@ namespace EocUpdateApp
                     f = false;
                 }
                 string u = @f1.FullName.Substring(@f1.FullName.IndexOf(dirupdate));
-                // i counts uploaded files across the whole recursion and is sent as the progress
-                // value.
-                OutProgressShow(i = i + 1, UpdataState.Upload, "/" + u.Substring(dirupdate.Length + 1).Replace("\\\\", "/"));
+                // uploadCount counts uploaded files across the whole recursion and is sent as the
+                // progress value.
+                OutProgressShow(++uploadCount, UpdataState.Upload, "/" + u.Substring(dirupdate.Length + 1).Replace("\\\\", "/"));
 
                 string p = (dirupdate2 == @"eocupdate" ? @"." : dirupdate2) + "/" + @f1.Name;
                 p = p.Replace("eocupdate\\", "/");
@@ -1451,12 +1451,12 @@ namespace EocUpdateApp
 
                 SendFile(f1.FullName, p);
             }
-            DirectoryInfo[] File = dir.GetDirectories();
+            DirectoryInfo[] subDirs = dir.GetDirectories();
 
-            for (int i = 0; i < File.Length; i++)
+            for (int i = 0; i < subDirs.Length; i++)
             {
                 //递推下一级目录
-                Recursion(File[i]);
+                Recursion(subDirs[i]);
             }
         }
 

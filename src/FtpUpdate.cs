@@ -257,7 +257,6 @@ namespace EocUpdateApp
         /// </summary>
         private string getMD5Hash(string pathName)
         {
-            string sHashMd5 = "";
             string strHashData = "";
 
             //根据传入的文件的路径读取文件，把文件读入到缓冲区中来
@@ -278,8 +277,6 @@ namespace EocUpdateApp
 
                 //替换－
                 strHashData = strHashData.Replace("-", "");
-
-                sHashMd5 = strHashData;
             }
             catch (Exception)
             {
@@ -288,7 +285,7 @@ namespace EocUpdateApp
 
 
             //返回MD5字符串
-            return sHashMd5;
+            return strHashData;
 
         }
 
@@ -429,10 +426,7 @@ namespace EocUpdateApp
 
             //远程复位
             SimpleSnmp c_SnmpReset = new SimpleSnmp(ftpip.ToString(), 161, "public", 100, 2);
-            Pdu resetPdu = new Pdu();
-            Vb vb = new Vb(new Oid(deviceResetMibOid), new Integer32(1));
-            Vb[] vbs = new Vb[1];
-            vbs[0] = vb;
+            Vb[] vbs = { new Vb(new Oid(deviceResetMibOid), new Integer32(1)) };
             Dictionary<Oid, AsnType> snmpdata = c_SnmpReset.Set(SnmpVersion.Ver2, vbs);
             if (null != snmpdata)
             {
@@ -464,10 +458,9 @@ namespace EocUpdateApp
             const string deviceSWVersionMibOid = "1.3.6.1.4.1.17409.2.4.1.1.6.0";
             SimpleSnmp c_SnmpGetSWVersion = new SimpleSnmp(ftpip.ToString(), 161, "public", 100, 2);
 
-            Dictionary<Oid, AsnType> snmpdata = new Dictionary<Oid, AsnType>();
             string[] snmpoids = { deviceSWVersionMibOid };
             
-            snmpdata = c_SnmpGetSWVersion.Get(SnmpVersion.Ver2, snmpoids);
+            Dictionary<Oid, AsnType> snmpdata = c_SnmpGetSWVersion.Get(SnmpVersion.Ver2, snmpoids);
 
             // No reply within the timeout, null or empty, counts as a differing version.
             if (null == snmpdata || snmpdata.Count == 0)
@@ -1029,14 +1022,12 @@ namespace EocUpdateApp
 
                     int recvNum = 0;
                     bHTTP = new byte[1024];
-                    MemoryStream recvMemory = new MemoryStream();
                     do
                     {
                         recvNum = sendsocket.Receive(bHTTP, 1024, SocketFlags.None);
                         // Each chunk overwrites the same 1024-byte buffer. The test below
                         // therefore sees only the last bytes read, which is all the short answers
                         // from the device need.
-                        recvMemory.Write(bHTTP, 0, bHTTP.Length);
                     }
                     while (recvNum != 0);
                     // The buffer is always 1024 bytes long, so the decoded string is never empty.
@@ -1150,11 +1141,9 @@ namespace EocUpdateApp
 
                     int recvNum = 0;
                     bHTTP = new byte[1024];
-                    MemoryStream recvMemory = new MemoryStream();
                     do
                     {
                         recvNum = sendsocket.Receive(bHTTP, 1024, SocketFlags.None);
-                        recvMemory.Write(bHTTP, 0, bHTTP.Length);
                     }
                     while (recvNum != 0);
                     string info1 = Encoding.GetEncoding(@"GB2312").GetString(bHTTP);
@@ -1260,11 +1249,9 @@ namespace EocUpdateApp
 
                     int recvNum = 0;
                     bHTTP = new byte[1024];
-                    MemoryStream recvMemory = new MemoryStream();
                     do
                     {
                         recvNum = sendsocket.Receive(bHTTP, 1024, SocketFlags.None);
-                        recvMemory.Write(bHTTP, 0, bHTTP.Length);
                     }
                     while (recvNum != 0);
                     string info1 = Encoding.GetEncoding(@"GB2312").GetString(bHTTP);

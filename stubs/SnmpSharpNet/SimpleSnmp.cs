@@ -117,8 +117,6 @@ namespace SnmpSharpNet
 
     public class Pdu
     {
-        public Pdu() : this(PduType.Get) { }
-
         /// <summary>The request type is the one of the SimpleSnmp method the PDU is handed to.</summary>
         public Pdu(PduType type) { VbList = new VbCollection(); }
 
